@@ -82,10 +82,16 @@ public class BuilderTests : IClassFixture<StandInDisc>
     }
 
     /// <summary>
+    /// Whether NN_cdda.bin in the output folder o is track NN+1 from its INDEX 01, after the
+    /// two-second pregap of its split file.
+    /// </summary>
+    private bool IsAudioTrack(string o, int n) => File.ReadAllBytes(Path.Combine(o, $"{n:00}_cdda.bin")).AsSpan().SequenceEqual(File.ReadAllBytes(Track(n + 1)).AsSpan(352800));
+
+    /// <summary>
     /// Converts input into a new folder, expecting success, and checks the result against the
     /// stand-in disc: the image is the blank head, the user data of track 2's first 9,999 sectors
-    /// and the blank tail; each NN_cdda.bin is track NN+1 from its INDEX 01, after the two-second
-    /// pregap of its split file; and no temporary folder is left beside the output.
+    /// and the blank tail; each NN_cdda.bin is its audio track; and no temporary folder is left
+    /// beside the output.
     /// </summary>
     private string Converted(string input)
     {
@@ -98,10 +104,7 @@ public class BuilderTests : IClassFixture<StandInDisc>
         var image = new byte[StandIn.Head + StandIn.Data * 2048 + StandIn.Tail];
         for (var s = 0; s < StandIn.Data; s++) Array.Copy(track2, (150 + s) * 2352 + 16, image, StandIn.Head + s * 2048, 2048);
         Assert.True(image.AsSpan().SequenceEqual(File.ReadAllBytes(Assert.Single(Directory.GetFiles(o, "*.iso")))));
-        for (var n = 2; n <= 20; n++)
-        {
-            Assert.True(File.ReadAllBytes(Path.Combine(o, $"{n:00}_cdda.bin")).AsSpan().SequenceEqual(File.ReadAllBytes(Track(n + 1)).AsSpan(352800)), "track " + n);
-        }
+        for (var n = 2; n <= 20; n++) Assert.True(IsAudioTrack(o, n), "track " + n);
 
         return root;
     }
@@ -130,7 +133,7 @@ public class BuilderTests : IClassFixture<StandInDisc>
         Assert.Equal(1, code);
         Assert.Contains("Output already exists", error);
         var o = Assert.Single(Directory.GetDirectories(root));
-        Assert.True(File.ReadAllBytes(Path.Combine(o, "02_cdda.bin")).AsSpan().SequenceEqual(File.ReadAllBytes(Track(3)).AsSpan(352800)));
+        Assert.True(IsAudioTrack(o, 2));
     }
 
     [Fact]
