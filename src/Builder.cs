@@ -36,9 +36,9 @@ internal class Builder
     {
         // Reads the stream to its end, so a caller that reads it again must reposition it first;
         // the dashed hex pairs become one 64-character lowercase string.
-        using (var a = SHA256.Create())
+        using (var sha = SHA256.Create())
         {
-            return BitConverter.ToString(a.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
+            return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
         }
     }
 
@@ -48,21 +48,21 @@ internal class Builder
     /// <param name="src">The source stream to read from.</param>
     /// <param name="dest">The destination stream to write to.</param>
     /// <param name="count">The exact number of bytes to copy.</param>
-    /// <param name="b">A reusable buffer for copying.</param>
-    private static void Copy(Stream src, Stream dest, int count, byte[] b)
+    /// <param name="buffer">A reusable buffer for copying.</param>
+    private static void Copy(Stream src, Stream dest, int count, byte[] buffer)
     {
         // Loops because Read may return fewer bytes than asked; a zero read before count bytes
         // arrive means the source is too short and throws instead of leaving a short file.
         while (count > 0)
         {
-            var a = src.Read(b, 0, Math.Min(count, b.Length));
-            if (a == 0)
+            var read = src.Read(buffer, 0, Math.Min(count, buffer.Length));
+            if (read == 0)
             {
                 throw new EndOfStreamException();
             }
 
-            dest.Write(b, 0, a);
-            count -= a;
+            dest.Write(buffer, 0, read);
+            count -= read;
         }
     }
 
@@ -77,26 +77,26 @@ internal class Builder
     {
         // The output name must not exist as a folder or a file, so an earlier result is never
         // overwritten.
-        var o = Path.Combine(root, "DraculaX-SS-V283");
-        if (Directory.Exists(o) || File.Exists(o))
+        var output = Path.Combine(root, "DraculaX-SS-V283");
+        if (Directory.Exists(output) || File.Exists(output))
         {
             throw new IOException("Output already exists. Select a different folder.");
         }
 
         // A .cue extension selects split-track mode parsed by Disc; any other file is one raw
-        // image, and exactly one of d and i is non-null from here on.
+        // image, and exactly one of disc and raw is non-null from here on.
         var cue = input.EndsWith(".cue", StringComparison.OrdinalIgnoreCase);
-        var d = cue ? new Disc(input) : null;
-        using (var i = cue ? null : File.OpenRead(input))
+        var disc = cue ? new Disc(input) : null;
+        using (var raw = cue ? null : File.OpenRead(input))
         using (Stream res = Assembly.GetExecutingAssembly().GetManifestResourceStream("Patch"))
         using (var patch = new BinaryReader(new GZipStream(res, CompressionMode.Decompress)))
         {
             // Patch records must be read in exactly this order because the gzip stream only reads
             // forward; the first record is the expected hash of a whole raw image.
             var original = patch.ReadString();
-            // Raw images are checked by exact length and full hash up front, which leaves i at its
-            // end; cue input is only verified after the data image is assembled.
-            if (!cue && (i.Length != 518997024L || Hash(i) != original))
+            // Raw images are checked by exact length and full hash up front, which leaves raw at
+            // its end; cue input is only verified after the data image is assembled.
+            if (!cue && (raw.Length != 518997024L || Hash(raw) != original))
             {
                 throw new InvalidDataException("For split tracks select the .cue, not a track BIN. Otherwise use a KMCD3005 raw image.");
             }
@@ -104,128 +104,128 @@ internal class Builder
             var differ = false;
             // A unique temporary folder beside the output keeps partial files out of the final
             // name until the last step.
-            var t = o + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            Directory.CreateDirectory(t);
-            byte[] x;
-            var tmp = Path.Combine(t, "draculax_ss.iso");
-            FileStream f;
-            int count;
-            FileStream src;
-            Stream p;
-            int i2, j;
-            int r;
-            FileStream fs;
-            int i3;
-            int j2;
+            var temp = output + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            Directory.CreateDirectory(temp);
+            byte[] buffer;
+            var iso = Path.Combine(temp, "draculax_ss.iso");
+            FileStream image;
+            int sector;
+            FileStream track2;
+            Stream source;
+            int n, filled;
+            int read;
+            FileStream finished;
+            int number;
+            int offset;
             int length;
             string expectedHash;
-            FileStream b;
-            FileStream k;
+            FileStream track;
+            FileStream copy;
             try
             {
-                x = new byte[131072];
-                f = File.Create(tmp);
+                buffer = new byte[131072];
+                image = File.Create(iso);
                 try
                 {
                     // The first length-prefixed block is the start of the output image, copied
                     // straight from the patch.
-                    Copy(patch.BaseStream, f, patch.ReadInt32(), x);
+                    Copy(patch.BaseStream, image, patch.ReadInt32(), buffer);
 
                     // 9999 sectors; raw 2352-byte sectors skip the 16-byte Mode 1 sync header.
-                    count = cue ? d.Tracks[2].Sector : 2352;
+                    sector = cue ? disc.Tracks[2].Sector : 2352;
                     // Open checks that the cue's track 2 holds at least 9999 sectors of its size
                     // and positions the stream at its INDEX 01.
-                    src = cue ? d.Tracks[2].Open(9999L * count, 2) : null;
+                    track2 = cue ? disc.Tracks[2].Open(9999L * sector, 2) : null;
                     try
                     {
-                        p = cue ? src : i;
+                        source = cue ? track2 : raw;
                         if (!cue)
                         {
                             // Reads from a raw image start at this fixed byte offset; the seek
                             // also undoes the end position left by hashing.
-                            p.Position = 8620080L;
+                            source.Position = 8620080L;
                         }
 
-                        for (i2 = 0; i2 < 9999; i2++)
+                        for (n = 0; n < 9999; n++)
                         {
                             // Fills one whole sector before writing, since a single Read can
                             // return only part of it.
-                            for (j = 0; j < count;)
+                            for (filled = 0; filled < sector;)
                             {
-                                r = p.Read(x, j, count - j);
-                                if (r == 0)
+                                read = source.Read(buffer, filled, sector - filled);
+                                if (read == 0)
                                 {
                                     throw new EndOfStreamException("Incomplete track 02.");
                                 }
 
-                                j += r;
+                                filled += read;
                             }
 
                             // Only 2048 bytes per sector go to the image; for a 2048-byte cue
                             // track the offset is 0, so the whole sector is kept.
-                            f.Write(x, count == 2352 ? 16 : 0, 2048);
+                            image.Write(buffer, sector == 2352 ? 16 : 0, 2048);
                         }
                     }
                     finally
                     {
-                        src?.Dispose();
+                        track2?.Dispose();
                     }
 
                     // The second block completes the image after the spliced sectors.
-                    Copy(patch.BaseStream, f, patch.ReadInt32(), x);
+                    Copy(patch.BaseStream, image, patch.ReadInt32(), buffer);
                 }
                 finally
                 {
                     // The image file must be closed before it is reopened for hashing.
-                    f?.Dispose();
+                    image?.Dispose();
                 }
 
-                fs = File.OpenRead(tmp);
+                finished = File.OpenRead(iso);
                 try
                 {
                     // Hashing the finished image against the next patch string verifies the track
                     // 2 sectors for both input kinds.
-                    if (Hash(fs) != patch.ReadString())
+                    if (Hash(finished) != patch.ReadString())
                     {
                         throw new IOException("Track 02 does not match KMCD3005. Check your disc and CUE.");
                     }
                 }
                 finally
                 {
-                    fs?.Dispose();
+                    finished?.Dispose();
                 }
 
                 // Disc tracks 3 to 21 become files 02 to 20; each record holds a raw-image offset,
                 // a byte length and an expected hash, and all three are read even when one is
                 // unused so the patch stays aligned.
-                for (i3 = 2; i3 <= 20; i3++)
+                for (number = 2; number <= 20; number++)
                 {
-                    j2 = patch.ReadInt32();
+                    offset = patch.ReadInt32();
                     length = patch.ReadInt32();
                     expectedHash = patch.ReadString();
-                    b = cue ? d.Tracks[i3 + 1].Open(length, i3 + 1) : null;
+                    track = cue ? disc.Tracks[number + 1].Open(length, number + 1) : null;
                     try
                     {
                         if (!cue)
                         {
                             // Raw input needs no per-track hash because the whole image already
                             // matched.
-                            i.Position = j2;
+                            raw.Position = offset;
                         }
 
                         // CreateNew fails instead of overwriting, and ReadWrite lets the copied
                         // track be reread for hashing.
-                        k = new FileStream(Path.Combine(t, i3.ToString("00") + "_cdda.bin"), FileMode.CreateNew, FileAccess.ReadWrite);
+                        copy = new FileStream(Path.Combine(temp, number.ToString("00") + "_cdda.bin"), FileMode.CreateNew, FileAccess.ReadWrite);
                         try
                         {
-                            Copy(cue ? b : i, k, length, x);
+                            Copy(cue ? track : raw, copy, length, buffer);
                             if (cue)
                             {
                                 // Rewinding makes the hash cover exactly the bytes just written; a
                                 // mismatch only sets differ, so every track is written before the
                                 // decision.
-                                k.Position = 0;
-                                if (Hash(k) != expectedHash)
+                                copy.Position = 0;
+                                if (Hash(copy) != expectedHash)
                                 {
                                     differ = true;
                                 }
@@ -233,12 +233,12 @@ internal class Builder
                         }
                         finally
                         {
-                            k?.Dispose();
+                            copy?.Dispose();
                         }
                     }
                     finally
                     {
-                        b?.Dispose();
+                        track?.Dispose();
                     }
                 }
 
@@ -251,17 +251,17 @@ internal class Builder
                 }
 
                 // The last record is the cue sheet for the new disc, written byte for byte.
-                File.WriteAllBytes(Path.Combine(t, "draculax_ss.cue"), patch.ReadBytes(patch.ReadInt32()));
+                File.WriteAllBytes(Path.Combine(temp, "draculax_ss.cue"), patch.ReadBytes(patch.ReadInt32()));
                 // Renaming the temporary folder is the only step that publishes a result.
-                Directory.Move(t, o);
+                Directory.Move(temp, output);
             }
             finally
             {
                 // On any failure the temporary folder and its partial files are removed; after a
                 // successful move it no longer exists, so nothing is deleted.
-                if (Directory.Exists(t))
+                if (Directory.Exists(temp))
                 {
-                    Directory.Delete(t, true);
+                    Directory.Delete(temp, true);
                 }
             }
         }
@@ -275,29 +275,29 @@ internal class Builder
     {
         // No arguments means interactive mode: dialogs collect the paths and message boxes report
         // results, while with arguments errors go to standard error.
-        var i = args.Length == 0;
+        var interactive = args.Length == 0;
         try
         {
-            if (i)
+            if (interactive)
             {
                 Application.EnableVisualStyles();
-                using (var f = new OpenFileDialog())
+                using (var open = new OpenFileDialog())
                 {
-                    f.Title = title + " | Select PCE CUE for split tracks, or a single raw disc";
-                    f.Filter = "KMCD3005 |*.cue;*.iso;*.bin|CUE (split BIN tracks)|*.cue|Raw image|*.iso;*.bin";
-                    using (var o = new FolderBrowserDialog())
+                    open.Title = title + " | Select PCE CUE for split tracks, or a single raw disc";
+                    open.Filter = "KMCD3005 |*.cue;*.iso;*.bin|CUE (split BIN tracks)|*.cue|Raw image|*.iso;*.bin";
+                    using (var folder = new FolderBrowserDialog())
                     {
-                        o.Description = "Select destination for DraculaX-SS-V283 (600 MB free)";
+                        folder.Description = "Select destination for DraculaX-SS-V283 (600 MB free)";
                         // Cancelling either dialog returns exit code 2, distinct from 1 for a
                         // failure and 0 for success.
-                        if (f.ShowDialog() != DialogResult.OK || o.ShowDialog() != DialogResult.OK) return 2;
-                        args = new[] { f.FileName, o.SelectedPath };
+                        if (open.ShowDialog() != DialogResult.OK || folder.ShowDialog() != DialogResult.OK) return 2;
+                        args = new[] { open.FileName, folder.SelectedPath };
                     }
                 }
             }
 
             Build(args[0], args[1]);
-            if (i)
+            if (interactive)
             {
                 MessageBox.Show("Done. Open draculax_ss.cue in the new DraculaX-SS-V283 folder.", title);
             }
@@ -306,7 +306,7 @@ internal class Builder
         }
         catch (Exception e)
         {
-            if (i) MessageBox.Show(e.Message, title); else Console.Error.WriteLine(e.Message);
+            if (interactive) MessageBox.Show(e.Message, title); else Console.Error.WriteLine(e.Message);
             return 1;
         }
     }
