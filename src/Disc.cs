@@ -51,15 +51,15 @@ internal sealed class Disc
                 throw new InvalidDataException("Track " + number + " is too short. Check INDEX 01 and the BIN files.");
             }
 
-            var i = File.OpenRead(Path);
-            if (i.Length < Start + bytes)
+            var stream = File.OpenRead(Path);
+            if (stream.Length < Start + bytes)
             {
-                i.Dispose();
+                stream.Dispose();
                 throw new EndOfStreamException("Short track " + number);
             }
 
-            i.Position = Start;
-            return i;
+            stream.Position = Start;
+            return stream;
         }
     }
 
@@ -74,12 +74,12 @@ internal sealed class Disc
 
     internal Disc(string path)
     {
-        var f = Path.GetDirectoryName(Path.GetFullPath(path));
+        var folder = Path.GetDirectoryName(Path.GetFullPath(path));
         var file = (string)null; var track = (Track)null; int n = 0; long length = 0;
-        foreach (var l in ReadSheet(path).Split('\n'))
+        foreach (var line in ReadSheet(path).Split('\n'))
         {
             // Trim also drops the carriage return left by splitting CRLF text on '\n'.
-            var text = l.Trim();
+            var text = line.Trim();
             if (text.Length == 0) continue;
             // Dispatches on the first word only; lines with any other first word are ignored.
             switch (text.Split(new[] { ' ', '\t' }, 2)[0].ToUpperInvariant())
@@ -91,7 +91,7 @@ internal sealed class Disc
                     // A plain file name with a .bin or .iso extension has no path separators, so
                     // it always resolves inside the cue's folder.
                     Check(name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && Regex.IsMatch(name, "\\.(bin|iso)$", RegexOptions.IgnoreCase), "Keep the original BIN files beside the CUE.");
-                    file = Path.Combine(f, name);
+                    file = Path.Combine(folder, name);
                     Check(File.Exists(file), "Missing track file: " + name);
                     length = new FileInfo(file).Length;
                     // Clearing track makes INDEX lines before the next TRACK fail.
@@ -106,23 +106,23 @@ internal sealed class Disc
                     var mode = mt.Groups[2].Value.ToUpperInvariant();
                     // Tracks 2 and 22 must be data and all others audio.
                     Check((mode == "AUDIO") == (n != 2 && n != 22), "Unexpected track mode for track " + n);
-                    var raw = mode == "MODE1/2048" ? 2048 : 2352;
+                    var size = mode == "MODE1/2048" ? 2048 : 2352;
                     // The file must hold a whole number of sectors.
-                    Check(length % raw == 0, "Invalid sector size: " + file);
-                    Tracks[n] = track = new Track { Path = file, Sector = raw, End = length };
+                    Check(length % size == 0, "Invalid sector size: " + file);
+                    Tracks[n] = track = new Track { Path = file, Sector = size, End = length };
                     break;
                 case "INDEX":
                     var mi = IndexLine.Match(text);
                     Check(track != null && mi.Success, "Invalid INDEX on track " + n);
-                    int i = int.Parse(mi.Groups[1].Value), m = int.Parse(mi.Groups[2].Value), s = int.Parse(mi.Groups[3].Value), k = int.Parse(mi.Groups[4].Value);
-                    Check(s < 60 && k < 75, "Invalid CUE time on track " + n);
+                    int index = int.Parse(mi.Groups[1].Value), minutes = int.Parse(mi.Groups[2].Value), seconds = int.Parse(mi.Groups[3].Value), frames = int.Parse(mi.Groups[4].Value);
+                    Check(seconds < 60 && frames < 75, "Invalid CUE time on track " + n);
                     // MSF becomes frames at 75 per second, then bytes: 00:02:00 on a 2352-byte
                     // track gives (2 * 75) * 2352 = 352800.
-                    long offset = ((m * 60L + s) * 75 + k) * track.Sector;
-                    if (i == 0) { Check(track.Start < 0 && track.Gap < 0, "Invalid INDEX 00"); track.Gap = offset; }
+                    long offset = ((minutes * 60L + seconds) * 75 + frames) * track.Sector;
+                    if (index == 0) { Check(track.Start < 0 && track.Gap < 0, "Invalid INDEX 00"); track.Gap = offset; }
                     // INDEX 01 must not precede INDEX 00 and must lie inside the file; with no
                     // INDEX 00, Gap stays -1 and any start passes.
-                    if (i == 1) { Check(track.Start < 0 && offset >= track.Gap && offset < length, "Invalid INDEX 01 on track " + n); track.Start = offset; }
+                    if (index == 1) { Check(track.Start < 0 && offset >= track.Gap && offset < length, "Invalid INDEX 01 on track " + n); track.Start = offset; }
                     break;
             }
         }
@@ -149,13 +149,13 @@ internal sealed class Disc
         if (!ok) throw new InvalidDataException(message);
     }
 
-    private static string ReadSheet(string p)
+    private static string ReadSheet(string path)
     {
         // Sheets of 1 MiB or more are refused before reading.
-        Check(new FileInfo(p).Length < 1L << 20, "CUE too large.");
+        Check(new FileInfo(path).Length < 1L << 20, "CUE too large.");
         // Strict UTF-8 throws on invalid bytes, and the text is then reread with the system's
         // default ANSI code page.
-        try { return File.ReadAllText(p, new UTF8Encoding(false, true)); }
-        catch (DecoderFallbackException) { return File.ReadAllText(p, Encoding.Default); }
+        try { return File.ReadAllText(path, new UTF8Encoding(false, true)); }
+        catch (DecoderFallbackException) { return File.ReadAllText(path, Encoding.Default); }
     }
 }
