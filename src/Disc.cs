@@ -75,7 +75,7 @@ internal sealed class Disc
     internal Disc(string path)
     {
         var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-        var file = (string)null; var track = (Track)null; int n = 0; long length = 0;
+        string file = null; Track track = null; int n = 0; long length = 0;
         foreach (var line in ReadSheet(path).Split('\n'))
         {
             // Trim also drops the carriage return left by splitting CRLF text on '\n'.
