@@ -106,25 +106,11 @@ internal class Builder
             // name until the last step.
             var temp = output + "." + Guid.NewGuid().ToString("N") + ".tmp";
             Directory.CreateDirectory(temp);
-            byte[] buffer;
             var iso = Path.Combine(temp, "draculax_ss.iso");
-            FileStream image;
-            int sector;
-            FileStream track2;
-            Stream source;
-            int n, filled;
-            int read;
-            FileStream finished;
-            int number;
-            int offset;
-            int length;
-            string expectedHash;
-            FileStream track;
-            FileStream copy;
             try
             {
-                buffer = new byte[131072];
-                image = File.Create(iso);
+                var buffer = new byte[131072];
+                var image = File.Create(iso);
                 try
                 {
                     // The first length-prefixed block is the start of the output image, copied
@@ -132,13 +118,13 @@ internal class Builder
                     Copy(patch.BaseStream, image, patch.ReadInt32(), buffer);
 
                     // 9999 sectors; raw 2352-byte sectors skip the 16-byte Mode 1 sync header.
-                    sector = cue ? disc.Tracks[2].Sector : 2352;
+                    var sector = cue ? disc.Tracks[2].Sector : 2352;
                     // Open checks that the cue's track 2 holds at least 9999 sectors of its size
                     // and positions the stream at its INDEX 01.
-                    track2 = cue ? disc.Tracks[2].Open(9999L * sector, 2) : null;
+                    var track2 = cue ? disc.Tracks[2].Open(9999L * sector, 2) : null;
                     try
                     {
-                        source = cue ? track2 : raw;
+                        Stream source = cue ? track2 : raw;
                         if (!cue)
                         {
                             // Reads from a raw image start at this fixed byte offset; the seek
@@ -146,13 +132,13 @@ internal class Builder
                             source.Position = 8620080L;
                         }
 
-                        for (n = 0; n < 9999; n++)
+                        for (var n = 0; n < 9999; n++)
                         {
                             // Fills one whole sector before writing, since a single Read can
                             // return only part of it.
-                            for (filled = 0; filled < sector;)
+                            for (var filled = 0; filled < sector;)
                             {
-                                read = source.Read(buffer, filled, sector - filled);
+                                var read = source.Read(buffer, filled, sector - filled);
                                 if (read == 0)
                                 {
                                     throw new EndOfStreamException("Incomplete track 02.");
@@ -180,7 +166,7 @@ internal class Builder
                     image?.Dispose();
                 }
 
-                finished = File.OpenRead(iso);
+                var finished = File.OpenRead(iso);
                 try
                 {
                     // Hashing the finished image against the next patch string verifies the track
@@ -198,12 +184,12 @@ internal class Builder
                 // Disc tracks 3 to 21 become files 02 to 20; each record holds a raw-image offset,
                 // a byte length and an expected hash, and all three are read even when one is
                 // unused so the patch stays aligned.
-                for (number = 2; number <= 20; number++)
+                for (var number = 2; number <= 20; number++)
                 {
-                    offset = patch.ReadInt32();
-                    length = patch.ReadInt32();
-                    expectedHash = patch.ReadString();
-                    track = cue ? disc.Tracks[number + 1].Open(length, number + 1) : null;
+                    var offset = patch.ReadInt32();
+                    var length = patch.ReadInt32();
+                    var expectedHash = patch.ReadString();
+                    var track = cue ? disc.Tracks[number + 1].Open(length, number + 1) : null;
                     try
                     {
                         if (!cue)
@@ -215,7 +201,7 @@ internal class Builder
 
                         // CreateNew fails instead of overwriting, and ReadWrite lets the copied
                         // track be reread for hashing.
-                        copy = new FileStream(Path.Combine(temp, number.ToString("00") + "_cdda.bin"), FileMode.CreateNew, FileAccess.ReadWrite);
+                        var copy = new FileStream(Path.Combine(temp, number.ToString("00") + "_cdda.bin"), FileMode.CreateNew, FileAccess.ReadWrite);
                         try
                         {
                             Copy(cue ? track : raw, copy, length, buffer);
